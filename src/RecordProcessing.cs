@@ -106,8 +106,9 @@ namespace ConsoleApp1
         }
 
         /// <summary>
-        /// Merges rows that share a policy number; only commission amounts are summed, and every
-        /// other field keeps the value from the first row seen.
+        /// Merges rows that share a policy number; only commission amounts are summed, a blank
+        /// fill field takes the value of a later row, and every other field keeps the value from
+        /// the first row seen.
         /// </summary>
         public static SortedDictionary<string, Dictionary<string, object>> AggregateRecords(List<Dictionary<string, object>> records)
         {
@@ -127,6 +128,10 @@ namespace ConsoleApp1
                     // Example: rows for one policy with commissions 120.5 and 30 leave 150.5 on
                     // the grouped row.
                     row["手续费金额"] = TextUtils.ToDecimal(row["手续费金额"]) + TextUtils.ToDecimal(record["手续费金额"]);
+                    foreach (var field in Constants.FillFields)
+                    {
+                        if (string.IsNullOrEmpty(row[field] as string)) row[field] = record[field];
+                    }
                 }
             }
 
