@@ -25,6 +25,12 @@ namespace ConsoleApp1.Tests
             "1,200.00", 1272, "15%", 180, 99
         };
 
+        private static readonly object[][] UnrelatedRows =
+        {
+            new object[] { "月份", "收入", "支出" },
+            new object[] { "1月", 5, 3 }
+        };
+
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "ConsoleApp1.Tests-" + Guid.NewGuid().ToString("N"));
 
         public ProgramTests()
@@ -146,7 +152,7 @@ namespace ConsoleApp1.Tests
             Directory.CreateDirectory(Path.Combine(_dir, Constants.ProcessedDirName));
             File.WriteAllText(Path.Combine(_dir, Constants.ProcessedDirName, "a.xlsx"), "earlier");
             WriteXlsx("a.xlsx", SourceHeader, PolicyRow);
-            WriteXlsx("bad.xlsx", new object[] { "月份", "收入", "支出" }, new object[] { "1月", 5, 3 });
+            WriteXlsx("bad.xlsx", UnrelatedRows);
 
             var run = Run();
 
@@ -179,7 +185,7 @@ namespace ConsoleApp1.Tests
         [Fact]
         public void FailsWithExitCodeOneWhenNothingCanBeWritten()
         {
-            WriteXlsx("bad.xlsx", new object[] { "月份", "收入", "支出" }, new object[] { "1月", 5, 3 });
+            WriteXlsx("bad.xlsx", UnrelatedRows);
             var noRecords = Run();
             Assert.Equal(1, noRecords.Code);
             Assert.Contains("执行失败：没有可写入的聚合结果。", noRecords.Err);
