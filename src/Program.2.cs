@@ -125,9 +125,13 @@ namespace ConsoleApp1
 
             var aggregate = RecordProcessing.AggregateRecords(allRecords);
             // Throws before writing when nothing was collected, so the result workbook is not
-            // cleared and no files are moved.
+            // cleared and no files are moved; the report is printed first so that each file's
+            // error is shown.
             if (aggregate.Count == 0)
+            {
+                FileOperations.PrintReport(targetHeaders, sourceFiles, reports, 0, new List<string>(), dryRun);
                 throw new InvalidOperationException("没有可写入的聚合结果。");
+            }
 
             // Output is written before archiving, so an error while writing leaves every source
             // file in place.

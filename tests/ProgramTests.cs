@@ -189,6 +189,7 @@ namespace ConsoleApp1.Tests
             var noRecords = Run();
             Assert.Equal(1, noRecords.Code);
             Assert.Contains("执行失败：没有可写入的聚合结果。", noRecords.Err);
+            Assert.Contains("错误：未能识别源数据表头行。", noRecords.Out);
             Assert.True(File.Exists(Path.Combine(_dir, "bad.xlsx")));
 
             File.Delete(TargetPath);
