@@ -42,7 +42,7 @@ namespace ConsoleApp1
         /// Headers are read from row 1 of the first non-empty sheet, from column A rightwards up to
         /// the first cell that is not meaningful.
         /// </summary>
-        public static string[] GetTargetSheetAndHeaders(string targetPath)
+        public static string[] GetTargetHeaders(string targetPath)
         {
             var fi = new FileInfo(targetPath);
             using (var package = new ExcelPackage(fi))

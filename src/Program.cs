@@ -56,7 +56,7 @@ namespace ConsoleApp1
             if (!File.Exists(targetPath))
                 throw new InvalidOperationException("未找到目标文件：" + targetPath);
 
-            var targetHeaders = FileOperations.GetTargetSheetAndHeaders(targetPath);
+            var targetHeaders = FileOperations.GetTargetHeaders(targetPath);
             var sourceFiles = FileOperations.ListSourceFiles(baseDir);
             var reports = new List<FileReport>();
             var allRecords = new List<Dictionary<string, object>>();
@@ -83,7 +83,7 @@ namespace ConsoleApp1
                     foreach (var sheetInfo in sourceSheets)
                     {
                         var profile = HeaderDetection.BuildSourceProfile(reader, sheetInfo);
-                        var mapping = HeaderDetection.GetModelStyleMapping(targetHeaders, profile);
+                        var mapping = HeaderDetection.GetFieldMapping(targetHeaders, profile);
 
                         mappingLines.Add("[" + sheetInfo.SheetName + "]");
                         foreach (var header in targetHeaders)

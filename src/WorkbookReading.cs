@@ -520,7 +520,7 @@ namespace ConsoleApp1
             var profile = new Dictionary<string, FieldProfile>();
             // HeaderRow is 1-based, so data starts on the next row; up to eight rows are scanned
             // to gather at most three non-empty samples per column.
-            var dataStart = sheetInfo.HeaderRow;
+            var headerRow = sheetInfo.HeaderRow;
 
             foreach (var pair in sheetInfo.Headers)
             {
@@ -528,7 +528,7 @@ namespace ConsoleApp1
                 var header = pair.Value;
 
                 var samples = new List<string>();
-                for (int rowIdx = dataStart + 1; rowIdx <= dataStart + 8; rowIdx++)
+                for (int rowIdx = headerRow + 1; rowIdx <= headerRow + 8; rowIdx++)
                 {
                     if (samples.Count >= 3) break;
                     var text = reader.GetCellText(sheetInfo.SheetName, rowIdx, colIdx).Trim();
@@ -606,7 +606,7 @@ namespace ConsoleApp1
             return bestScore > 0 ? best : null;
         }
 
-        public static Dictionary<string, MappingResult> GetModelStyleMapping(string[] targetHeaders, Dictionary<string, FieldProfile> sourceProfile)
+        public static Dictionary<string, MappingResult> GetFieldMapping(string[] targetHeaders, Dictionary<string, FieldProfile> sourceProfile)
         {
             var mapping = new Dictionary<string, MappingResult>();
 

@@ -224,7 +224,7 @@ namespace ConsoleApp1.Tests
                 .Select((h, i) => new FieldProfile(i + 1, TextUtils.NormalizeHeader(h), null))
                 .ToDictionary(p => p.Normalized);
 
-            var mapping = HeaderDetection.GetModelStyleMapping(Constants.TargetColumns, profile);
+            var mapping = HeaderDetection.GetFieldMapping(Constants.TargetColumns, profile);
 
             Assert.Null(mapping["签单保费"].SourceField);
             Assert.Equal("含税保费", mapping["含税签单保费"].SourceField);
