@@ -12,7 +12,7 @@ namespace ConsoleApp1
         public static List<string> ListSourceFiles(string baseDir)
         {
             var result = new List<string>();
-            string processedDir = Path.Combine(baseDir, "已处理");
+            string processedDir = Path.Combine(baseDir, Constants.ProcessedDirName);
             string fullProcessed = Path.GetFullPath(processedDir);
 
             // Only the top level of baseDir is listed, so files already inside the archive
@@ -28,7 +28,7 @@ namespace ConsoleApp1
                 if (Path.GetFullPath(file.DirectoryName).Equals(fullProcessed, StringComparison.OrdinalIgnoreCase)) continue;
                 // Skips the result workbook itself and the lock files that Excel creates while a
                 // workbook is open.
-                if (file.Name == "最终结果.xlsx" || file.Name.StartsWith("~$")) continue;
+                if (file.Name == Constants.TargetFileName || file.Name.StartsWith("~$")) continue;
 
                 string ext = file.Extension.ToLowerInvariant();
                 if (ext != ".xls" && ext != ".xlsx") continue;

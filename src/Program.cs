@@ -50,8 +50,8 @@ namespace ConsoleApp1
         {
             // The result workbook has to exist already; its first row supplies the field list used
             // for mapping.
-            string targetPath = Path.Combine(baseDir, "最终结果.xlsx");
-            string processedDir = Path.Combine(baseDir, "已处理");
+            string targetPath = Path.Combine(baseDir, Constants.TargetFileName);
+            string processedDir = Path.Combine(baseDir, Constants.ProcessedDirName);
 
             if (!File.Exists(targetPath))
                 throw new InvalidOperationException("未找到目标文件：" + targetPath);

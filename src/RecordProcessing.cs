@@ -42,7 +42,7 @@ namespace ConsoleApp1
 
             // Reading stops only after 50 consecutive blank rows, so gaps of up to 49 empty rows
             // inside a table are crossed without ending the sheet.
-            while (emptyStreak < 50)
+            while (emptyStreak < Constants.EmptyRowStopThreshold)
             {
                 bool rowEmpty = true;
                 foreach (var col in colIndices)
