@@ -215,8 +215,7 @@ namespace ConsoleApp1
         public static string NormalizeRatioText(object value)
         {
             if (value == null) return "";
-            var text = value.ToString().Trim().Replace("％", "%");
-            return text;
+            return value.ToString().Trim().Replace("％", "%");
         }
     }
 
